@@ -142,13 +142,13 @@ namespace ampIntfc
                     IEnumerable<MeasurementFigure> figs = msrAna.FiguresList.AsEnumerable().Where(f => f.MsrmntId == MsrmntGID &&
                         f.InstanceNo == instance.InstanceNo);
 
-                    bool jusOneRow = CountInstanceResultFigsRows(figs, msrmntRow.MsrmntType) == 1;
+                    bool justOneRow = CountInstanceResultFigsRows(figs, msrmntRow.MsrmntType) == 1;
                     
                     
                     if (msrmntRow.MsrmntType == (int)MsrmntType.Quantity || 
                         (msrmntRow.MsrmntType == (int)MsrmntType.FormArea && instTypesToIgnore.IndexOf(instance.InstanceType) >= 0) ||
                         msrmntRow.MsrmntType == (int)MsrmntType.Area2d  ||
-                        !jusOneRow) {
+                        !justOneRow) {
 
                         SetValues2d(dtableDynamicInfo, rowCode: "R", wpGID: WBSItemId, msrmntRow: msrmntRow, instanceRow: instance, figCalc: null,
                             formula: msrmntRow.Formula, formulaNoSymbols: instance.FormulaNoSymbols, wiValue:instance.WPValue,
