@@ -44,10 +44,7 @@ namespace ampIntfc
             dtrow[comDataset.MeasurementsAnalysis.Fields.FigType] = "";
 
             dtrow[comDataset.MeasurementsAnalysis.Fields.Value] = instanceSign * (figCalc == null ? (instanceRow == null ? msrmntRow.Value : instanceRow.Value) : figCalc.Value);
-            String lastFormula = (figCalc == null ? (instanceRow == null ? msrmntRow.Expression : instanceRow.Expression) : figCalc.Expression);
-            dtrow[comDataset.MeasurementsAnalysis.Fields.Expression] = ilLIB.Num2Calc(
-               lastFormula
-            );
+            dtrow[comDataset.MeasurementsAnalysis.Fields.Expression] = ilLIB.Num2Calc(figCalc == null ? (instanceRow == null ? msrmntRow.Expression : instanceRow.Expression) : figCalc.Expression);
             bool isFormula = !String.IsNullOrEmpty(formula);
             dtrow[comDataset.MeasurementsAnalysis.Fields.Count] = (isFormula ? 0 : (msrmntRow.MsrmntType == (int)MsrmntType.Length ? (instanceRow == null ? msrmntRow.WPValue : instanceRow.WPValue) : 0));
 
@@ -139,7 +136,7 @@ namespace ampIntfc
                 {
                     instanceNo++;
 
-                    IEnumerable<MeasurementFigure> figs = msrAna.FiguresList.AsEnumerable().Where(f => f.MsrmntId == MsrmntGID &&
+                    IEnumerable<MeasurementFigure> figs = msrAna.FiguresList.Where(f => f.MsrmntId == MsrmntGID &&
                         f.InstanceNo == instance.InstanceNo);
 
                     bool justOneRow = CountInstanceResultFigsRows(figs, msrmntRow.MsrmntType) == 1;
